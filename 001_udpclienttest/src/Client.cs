@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -74,12 +75,12 @@ namespace udp_client_test
             if (ID != 0)
             {
                 byte[] data = Encoding.UTF8.GetBytes(s);
-                // Layout is the 4-byte id followed by the UTF-8 text; for id 7 and "hi" the packet
-                // is 6 bytes.
+                // Layout is the 2-byte GetHash of the id and text, then the 4-byte id, then the UTF-8
+                // text; for id 7 and "hi" the packet is 8 bytes.
                 byte[] packet = new byte[data.Length + 4]; //4 - index of begining message 
                 data.CopyTo(packet, 4);
                 BitConverter.GetBytes(ID).CopyTo(packet, 0);
-                return packet;
+                return BitConverter.GetBytes(GetHash(packet)).Concat(packet).ToArray();
             }
             // Until an id arrives, every message is replaced by the single byte "1".
             return Encoding.UTF8.GetBytes("1");
