@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Net;
 using System.Text;
+using System.Threading;
 
 namespace udp_server_test
 {
@@ -15,10 +16,14 @@ namespace udp_server_test
 
             while (true)
             {
-                Console.ReadLine();
-                Console.WriteLine("Only {0} persons.", server.clientDatas.Count);
-                foreach (Server.ClientData data in server.clientDatas)
-                    Console.WriteLine("id: " + data.id);
+                // Once input is closed there is nothing more to list, and the server goes on relaying.
+                if (Console.ReadLine() == null) Thread.Sleep(Timeout.Infinite);
+                lock (server.clientDatas)
+                {
+                    Console.WriteLine("Only {0} persons.", server.clientDatas.Count);
+                    foreach (Server.ClientData data in server.clientDatas)
+                        Console.WriteLine("id: " + data.id);
+                }
             }
         }
     }
@@ -46,12 +51,19 @@ namespace udp_server_test
         {
             ClientData clientData = new ClientData();
             clientData.endPoint = new IPEndPoint(IPAddress.Any, 0);
-            byte[] data = client.EndReceive(ar, ref clientData.endPoint);
+            byte[] data;
+            try { data = client.EndReceive(ar, ref clientData.endPoint); }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset)
+            {
+                // A relay reached a client that has exited; keep receiving from the others.
+                client.BeginReceive(ReceiveCallback, null);
+                return;
+            }
 
             if (data.Length == 1)
             {
                 clientData.id = ++id;
-                clientDatas.Add(clientData);
+                lock (clientDatas) clientDatas.Add(clientData);
 
                 Console.WriteLine("added client");
                 client.Send(BitConverter.GetBytes(clientData.id), 4, clientData.endPoint);
