@@ -41,8 +41,9 @@ namespace udp_chat_tests
             client2.Type("Привет"); // even byte length, not ASCII
             server.Expect("Привет");
             client1.Expect("Привет");
-            client1.Type("bye"); // reaches client2 after any echo of its own line would have
-            client2.Expect("bye");
+            var longLine = new string('a', 1100); // more than 1 KB, so a short receive buffer cuts it
+            client1.Type(longLine); // reaches client2 after any echo of its own line would have
+            client2.Expect(longLine);
         }
 
         [Fact]

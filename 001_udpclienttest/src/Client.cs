@@ -13,7 +13,7 @@ namespace udp_client_test
         private static int portReceive = 9061; //server port receive
         private static int portSend = 9060; //server port send
         private static Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp); //socket
-        private static byte[] buffer = new byte[1024]; //buffer
+        private static byte[] buffer = new byte[65507]; //buffer, as big as the largest UDP datagram
         private static IPEndPoint ipEndPoint = new IPEndPoint(IPAddress.Parse(host), portSend); 
         private static EndPoint endPointSend = ipEndPoint; 
         public static EndPoint endPointReceive = new IPEndPoint(IPAddress.Parse(host), portReceive);
@@ -34,7 +34,14 @@ namespace udp_client_test
         private static void ReceiveCallback(IAsyncResult ar)
         {
             Socket soc = (Socket)ar.AsyncState;            
-            int bytesReveiced = soc.EndReceiveFrom(ar, ref endPointReceive);
+            int bytesReveiced;
+            try { bytesReveiced = soc.EndReceiveFrom(ar, ref endPointReceive); }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset)
+            {
+                // The server is not running yet; keep listening for the id it sends once it is.
+                soc.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref endPointReceive, new AsyncCallback(ReceiveCallback), soc);
+                return;
+            }
 
             // A 4-byte datagram while no id is held is taken as the session id; any other datagram
             // before that is dropped, and once the id is set every datagram is printed.

@@ -11,8 +11,9 @@ namespace udp_client_test
             while (true)
             {
                 
-                // A null from closed input is not checked before sending.
-                Client.Send(Console.ReadLine()); //begin sending message
+                string line = Console.ReadLine();
+                if (line == null) break; // input closed: the client ends
+                Client.Send(line); //begin sending message
             }
         }
     }
