@@ -34,8 +34,8 @@ namespace udp_client_test
         private static void ReceiveCallback(IAsyncResult ar)
         {
             Socket soc = (Socket)ar.AsyncState;            
-            int bytesReveiced;
-            try { bytesReveiced = soc.EndReceiveFrom(ar, ref endPointReceive); }
+            int bytesReceived;
+            try { bytesReceived = soc.EndReceiveFrom(ar, ref endPointReceive); }
             catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset)
             {
                 // The server is not running yet; keep listening for the id it sends once it is.
@@ -45,11 +45,11 @@ namespace udp_client_test
 
             // A 4-byte datagram while no id is held is taken as the session id; any other datagram
             // before that is dropped, and once the id is set every datagram is printed.
-            if (ID == 0 && bytesReveiced == 4) ID = BitConverter.ToInt32(buffer, 0);
+            if (ID == 0 && bytesReceived == 4) ID = BitConverter.ToInt32(buffer, 0);
 
             else if (ID != 0)
             {
-                Console.WriteLine(System.Text.Encoding.UTF8.GetString(buffer, 0, bytesReveiced)); //print recieved data
+                Console.WriteLine(System.Text.Encoding.UTF8.GetString(buffer, 0, bytesReceived)); //print recieved data
             }
 
             // Re-arm the receive after each datagram, otherwise only one reply is ever read.
@@ -97,20 +97,20 @@ namespace udp_client_test
             //return 16 bits hash of bytes data
             int count = data.Length;
 
-            byte[] data2;
+            byte[] dataToHash;
             // Odd lengths get a zero pad byte so the last 16-bit read stays in range; e.g. 3 bytes
             // XOR two words.
             if (count % 2 == 1)
             {
-                data2 = new byte[count + 1];
-                Array.Copy(data, data2, count);
-                data2[count] = 0;
+                dataToHash = new byte[count + 1];
+                Array.Copy(data, dataToHash, count);
+                dataToHash[count] = 0;
             }
-            else data2 = data;
+            else dataToHash = data;
             ushort result = 0;
 
             for (int i = 0; i < count; i += 2)
-                result = (ushort)(result ^ BitConverter.ToUInt16(data2, i));
+                result = (ushort)(result ^ BitConverter.ToUInt16(dataToHash, i));
             return result;
         }
 
