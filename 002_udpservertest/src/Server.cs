@@ -38,9 +38,9 @@ namespace udp_server_test
 
         public List<ClientData> clientDatas = new List<ClientData>();
         static IPEndPoint ipEndPoint = new IPEndPoint(IPAddress.Any, port: portReceive);
-        static IPEndPoint ipEndPoint1 = new IPEndPoint(IPAddress.Any, port: portSend);
+        static IPEndPoint ipEndPointSend = new IPEndPoint(IPAddress.Any, port: portSend);
         EndPoint endPointReceive = ipEndPoint;
-        EndPoint endPointSend = ipEndPoint1;
+        EndPoint endPointSend = ipEndPointSend;
 
         public void Start()
         {
@@ -81,13 +81,13 @@ namespace udp_server_test
 
                     if (clientDatas.Count > 1)
                     {
-                        foreach (ClientData data1 in clientDatas)
+                        foreach (ClientData registeredClientData in clientDatas)
                         {
-                            if (data1 != clientData)
+                            if (registeredClientData != clientData)
                             {
                                 byte[] dataSend = new byte[data.Length - 6];
                                 Array.Copy(data, 6, dataSend, 0, data.Length - 6);
-                                client.Send(dataSend, dataSend.Length, data1.endPoint);
+                                client.Send(dataSend, dataSend.Length, registeredClientData.endPoint);
                             }
                         }
                     }
@@ -124,14 +124,14 @@ namespace udp_server_test
             public IPEndPoint endPoint;
             public int id;
 
-            public static bool operator ==(ClientData this1, ClientData other)
+            public static bool operator ==(ClientData clientData, ClientData other)
             {
-                return this1.id == other.id;
+                return clientData.id == other.id;
             }
 
-            public static bool operator !=(ClientData this1, ClientData other)
+            public static bool operator !=(ClientData clientData, ClientData other)
             {
-                return this1.id != other.id;
+                return clientData.id != other.id;
             }
         }
     }
