@@ -49,7 +49,7 @@ namespace udp_client_test
 
             else if (ID != 0)
             {
-                Console.WriteLine(System.Text.Encoding.UTF8.GetString(buffer, 0, bytesReceived)); //print recieved data
+                Console.WriteLine(Encoding.UTF8.GetString(buffer, 0, bytesReceived)); //print recieved data
             }
 
             // Re-arm the receive after each datagram, otherwise only one reply is ever read.
@@ -110,7 +110,7 @@ namespace udp_client_test
             ushort result = 0;
 
             for (int i = 0; i < count; i += 2)
-                result = (ushort)(result ^ BitConverter.ToUInt16(dataToHash, i));
+                result ^= BitConverter.ToUInt16(dataToHash, i);
             return result;
         }
 

@@ -114,7 +114,7 @@ namespace udp_server_test
                 dataToHash = data;
             ushort hash = 0;
             for (int i = 0; i < length; i += 2)
-                hash ^= (ushort)BitConverter.ToInt16(dataToHash, i);
+                hash ^= BitConverter.ToUInt16(dataToHash, i);
             return hash;
         }
 
